@@ -366,8 +366,7 @@ namespace IpTvPlayerProStoreBridge
                 {
                     // ErrorCode can be null, so a generic COMException keeps the task from
                     // completing without an error.
-                    Exception error = asyncInfo.ErrorCode;
-                    tcs.TrySetException(error != null ? error : new COMException("WinRT operation failed."));
+                    tcs.TrySetException(asyncInfo.ErrorCode ?? new COMException("WinRT operation failed."));
                 }
             };
 
